@@ -323,7 +323,19 @@ namespace SemiJM1Vision
             }
         }
 
-
+        public bool cal_affine(List<Point> map_pos, List<Point> ccd_pos, out double[] affine)
+        {
+            try
+            {
+                cameraFusionCalib.cal_affine(map_pos, ccd_pos, out affine);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Instance.WriteErrorLog("计算map相机到上相机仿射关系失败" + ex.ToString());
+                throw new Exception("计算map相机到上相机仿射关系失败");
+            }
+        }
         public bool MapToUp(Point mapPos, out Point ccdPos)
         {
             try
@@ -398,10 +410,10 @@ namespace SemiJM1Vision
                 Point centre = new Point();
 
                 // 1. 使用原生路径拼接
-                List<string> sectionNames = IniHelper.GetAllSectionNames($@"{calibpath}\RotateCentre.ini");
+                List<string> sectionNames = IniHelper.GetAllSectionNames(Path.Combine(calibpath, "RotateCentre.ini"));
                 // Only the first section of RotateCentre.ini is used, and the centre is its third
                 // and fourth values in file order; fewer than four values throws.
-                IniHelper.GetAllKeyValues(sectionNames[0], out _, out string[] resultValues, $@"{calibpath}\RotateCentre.ini");
+                IniHelper.GetAllKeyValues(sectionNames[0], out _, out string[] resultValues, Path.Combine(calibpath, "RotateCentre.ini"));
 
                 centre = new Point(Convert.ToDouble(resultValues[2]), Convert.ToDouble(resultValues[3]));
 
@@ -516,9 +528,7 @@ namespace SemiJM1Vision
                 _Jm1Manager.cameraFusionCalib = cameraFusionCalib;
                 //加载pad融合参数
                 padStageFusion = new PadStageFusion();
-                // Pad data is loaded from the root path, though Save writes it under PadFusion;
-                // the two paths differ.
-                padStageFusion.Load(path);
+                padStageFusion.Load(calib_Path);
                 _Jm1Manager.padStageFusion = padStageFusion;
 
                 return true;

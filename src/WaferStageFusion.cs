@@ -84,8 +84,9 @@ namespace SemiJM1Vision
                 // The class table is replaced only after every entry has been built, so an
                 // exception leaves the earlier table in place.
                 waferOffsetTable = tempPoints;
-                // The save path is fixed; if it fails, the exception reaches the catch below and
-                // the method throws even though the table is already in memory.
+                // A copy is saved to a fixed folder, created first when it is missing; if the save
+                // fails, the exception reaches the catch below.
+                Directory.CreateDirectory("D:/algorithm/");
                 Save("D:/algorithm/");
                 return true;
             }

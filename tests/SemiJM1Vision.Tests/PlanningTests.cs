@@ -26,10 +26,8 @@ namespace SemiJM1Vision.Tests
             Assert.True(SemiJM1Manager.Instance.CalFovRoute(dies, 2, 2, 10, 10, out List<Point> route));
 
             Assert.Equal(2, route.Count);
-            Assert.Equal(7, route[0].X, 6);
-            Assert.Equal(0, route[0].Y, 6);
-            Assert.Equal(3.85, route[1].X, 6);
-            Assert.Equal(13.85, route[1].Y, 6);
+            FusionTests.AssertPoint(7, 0, route[0]);
+            FusionTests.AssertPoint(3.85, 13.85, route[1]);
         }
 
         [Fact]
