@@ -159,12 +159,11 @@ namespace SemiJM1Vision
                                     ErrorLog.Instance.WriteErrorLog("矩形区域标定数据填充失败未找到邻近点");
                                     return false;
                                 }
-                                // Each neighbour is weighted by the other one's distance, e.g. row
-                                // offset 1 and column offset 3 give t1=0.25 and t2=0.75, so the
-                                // farther neighbour carries more weight.
+                                // Each neighbour is weighted by the other one's distance, so the
+                                // nearer neighbour carries more weight.
                                 int totalDist = rowOffset + colOffset;
-                                double t1 = (double)rowOffset / totalDist;
-                                double t2 = (double)colOffset / totalDist;
+                                double t1 = (double)colOffset / totalDist;
+                                double t2 = (double)rowOffset / totalDist;
                                 X = neighborResult.RowNeighbor.X * t1 + neighborResult.ColNeighbor.X * t2;
                                 Y = neighborResult.RowNeighbor.Y * t1 + neighborResult.ColNeighbor.Y * t2;
                             }

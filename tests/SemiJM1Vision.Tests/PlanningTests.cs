@@ -51,13 +51,16 @@ namespace SemiJM1Vision.Tests
             }
             pos[0, 0].State = false;
             pos[1, 1].State = false;
+            pos[1, 0].State = false;
 
             Assert.True(SemiJM1Manager.Instance.FillCalibData(pos, 10, 3, out RecheckDiePoint[,] filled));
 
             Assert.Equal(0, filled[0, 0].X);
             Assert.Equal(0, filled[0, 0].Y);
             Assert.Equal(5, filled[1, 1].X);
-            Assert.Equal(5, filled[1, 1].Y);
+            Assert.Equal(15, filled[1, 1].Y);
+            Assert.Equal(50.0 / 3, filled[1, 0].X, 9);
+            Assert.Equal(20.0 / 3, filled[1, 0].Y, 9);
             Assert.Equal(20, filled[2, 1].X);
             Assert.Equal(10, filled[2, 1].Y);
             foreach (var p in filled)
