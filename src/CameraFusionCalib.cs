@@ -3,6 +3,7 @@ using MvkDotNet.Common.Params;
 using SemiconductorVisionAlgorithm.SemiParams;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Point = SemiconductorVisionAlgorithm.SemiParams.Point;
@@ -123,9 +124,9 @@ namespace SemiJM1Vision
                 using (StreamWriter sw = new StreamWriter(filePath, false))
                 {
                     // Line 1 holds map to upper camera and line 2 its inverse, 9 comma-separated
-                    // values each, written in the current culture.
-                    sw.WriteLine(string.Join(",", _map_ccd_affine));
-                    sw.WriteLine(string.Join(",", _ccd_map_affine));
+                    // values each, written in the invariant culture.
+                    sw.WriteLine(string.Join(",", _map_ccd_affine.Select(v => v.ToString(CultureInfo.InvariantCulture))));
+                    sw.WriteLine(string.Join(",", _ccd_map_affine.Select(v => v.ToString(CultureInfo.InvariantCulture))));
                 }
                 return true;
             }
@@ -140,8 +141,7 @@ namespace SemiJM1Vision
         {
             try
             {
-                // Parsing uses the current culture as well, so a file written under a culture with
-                // comma decimals splits into the wrong number of fields.
+                // Parsing uses the invariant culture as well, so the file reads back on any machine.
                 string filePath = Path.Combine(path, "mapAffine.txt");
                 if (!File.Exists(filePath))
                 {
@@ -155,16 +155,18 @@ namespace SemiJM1Vision
                     throw new Exception("mapAffine文件格式错误");
                 }
 
+                // Both lines are parsed into new arrays, so a failure leaves the live matrices as
+                // they were.
+                double[] newMapCcd = new double[9];
+                double[] newCcdMap = new double[9];
                 var MapToCcd = lines[0].Split(',');
                 if (MapToCcd.Length == 9)
                 {
                     for (int i = 0; i < 9; i++)
                     {
-                        if (double.TryParse(MapToCcd[i], out double value))
+                        if (double.TryParse(MapToCcd[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                         {
-                            // Values are written into the arrays one by one, so a failure partway
-                            // leaves the arrays partly overwritten.
-                            _map_ccd_affine[i] = value;
+                            newMapCcd[i] = value;
                         }
                         else
                         {
@@ -182,9 +184,9 @@ namespace SemiJM1Vision
                 {
                     for (int i = 0; i < 9; i++)
                     {
-                        if (double.TryParse(CcdToMap[i], out double value))
+                        if (double.TryParse(CcdToMap[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                         {
-                            _ccd_map_affine[i] = value;
+                            newCcdMap[i] = value;
                         }
                         else
                         {
@@ -198,6 +200,8 @@ namespace SemiJM1Vision
                 }
 
                 // The library matrices are pointed at the arrays only after both lines parse.
+                _map_ccd_affine = newMapCcd;
+                _ccd_map_affine = newCcdMap;
                 map_ccd_affine.mat = _map_ccd_affine;
                 ccd_map_affine.mat = _ccd_map_affine;
 

@@ -209,14 +209,15 @@ namespace SemiJM1Vision
                         int n2 = mat.GetLength(1);
 
                         // 用方括号表示一个角度对应的矩阵
-                        sw.Write($"{k}:[");
+                        // The index is followed by the row and column counts that Load reads.
+                        sw.Write($"{k},{n1},{n2}:[");
 
                         for (int i = 0; i < n1; i++)
                         {
                             for (int j = 0; j < n2; j++)
                             {
                                 // 每个Point写成 x,y，点之间用分号分隔
-                                sw.Write($"{mat[i, j].X},{mat[i, j].Y}");
+                                sw.Write(FormattableString.Invariant($"{mat[i, j].X},{mat[i, j].Y}"));
 
                                 // No separator after the final point.
                                 if (i < n1 - 1 || j < n2 - 1) sw.Write(";");
@@ -255,14 +256,12 @@ namespace SemiJM1Vision
                 }
 
                 string[] alllines = File.ReadAllLines(anglePosPath);
-                // Appends to the angles already in memory, so calling Load twice duplicates them.
+                // Read into a new list that replaces the angles in memory once the grids load too.
+                List<double> angleList = new List<double>();
                 foreach (string line in alllines)
                 {
-                    anglePos.Add(double.Parse(line, CultureInfo.InvariantCulture));
+                    angleList.Add(double.Parse(line, CultureInfo.InvariantCulture));
                 }
-                // Interval comes from the first two angles and needs at least two lines in the
-                // file.
-                angleInterval = Math.Abs(anglePos[1] - anglePos[0]);
 
                 // 加载 calibPos
                 string calibPosPath = Path.Combine(directory, "calibPos.txt");
@@ -277,29 +276,34 @@ namespace SemiJM1Vision
                 foreach (var line in lines)
                 {
                     var parts = line.Split(new[] { ':', '[', ']', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    var header = parts[0].Split(',');
                     // Stored index k is read but not used; position in the file decides the angle.
-                    int angleIndex = int.Parse(parts[0]);
+                    int angleIndex = int.Parse(header[0]);
                     var values = parts.Skip(1).ToList();
 
                     int total = values.Count;
-                    // Each grid is read back as square, n by n. A non-square saved grid does not
-                    // load back with its original shape.
+                    // Each grid takes the row and column counts saved after its index; a file
+                    // saved without them holds square grids, n by n.
                     int n = (int)Math.Sqrt(total);
-                    Point[,] mat = new Point[n, n];
+                    Point[,] mat = header.Length > 2 ? new Point[int.Parse(header[1]), int.Parse(header[2])] : new Point[n, n];
 
                     for (int idx = 0; idx < total; idx++)
                     {
                         var xy = values[idx].Split(',');
-                        mat[idx / n, idx % n] = new Point
+                        mat[idx / mat.GetLength(1), idx % mat.GetLength(1)] = new Point
                         {
-                            X = double.Parse(xy[0]),
-                            Y = double.Parse(xy[1])
+                            X = double.Parse(xy[0], CultureInfo.InvariantCulture),
+                            Y = double.Parse(xy[1], CultureInfo.InvariantCulture)
                         };
                     }
 
                     calibList.Add(mat);
                 }
 
+                // Interval comes from the first two angles and needs at least two lines in the
+                // file.
+                angleInterval = Math.Abs(angleList[1] - angleList[0]);
+                anglePos = angleList;
                 calibPos = calibList;
                 return true;
             }

@@ -169,7 +169,8 @@ namespace SemiJM1Vision
                             }
 
                             // 矩形区域的左下角点
-                            if (c == 0 && d == 0)
+                            // Like any filled point, it stays at (0,0) when either neighbour is missing.
+                            if (c == 0 && d == 0 && neighborResult.RowNeighbor != null && neighborResult.ColNeighbor != null)
                             {
                                 X = neighborResult.ColNeighbor.X;
                                 Y = neighborResult.RowNeighbor.Y;

@@ -49,16 +49,6 @@ namespace SemiJM1Vision
         {
             try
             {
-                // Fields are assigned before the table is built, so if a later index throws, the
-                // object keeps the new positions and spacings but still holds the old offset
-                // table.
-                initialwsPos = _initialwsPos;
-                // The caller's list is kept by reference rather than copied, so changes the caller
-                // makes later also change the breakpoints used for interpolation.
-                x11Pos = _x11Pos;
-                x11CalibDis = _x11CalibDis;
-                wsCalibDis = _wsCalibDis;
-                Nums = _wsCalbNums;
                 Dictionary<int, Point[,]> tempPoints = new Dictionary<int, Point[,]>();
                 // Every position in _x11Pos must have a key i in _waferTable, and each table must
                 // be at least _wsCalbNums by _wsCalbNums, or the indexer throws.
@@ -81,8 +71,15 @@ namespace SemiJM1Vision
                     tempPoints[i] = temp;
                 }
 
-                // The class table is replaced only after every entry has been built, so an
-                // exception leaves the earlier table in place.
+                // The fields and the class table are replaced only after every entry has been
+                // built, so an exception leaves the earlier calibration in place.
+                initialwsPos = _initialwsPos;
+                // The caller's list is kept by reference rather than copied, so changes the caller
+                // makes later also change the breakpoints used for interpolation.
+                x11Pos = _x11Pos;
+                x11CalibDis = _x11CalibDis;
+                wsCalibDis = _wsCalibDis;
+                Nums = _wsCalbNums;
                 waferOffsetTable = tempPoints;
                 // A copy is saved to a fixed folder, created first when it is missing; if the save
                 // fails, the exception reaches the catch below.
@@ -302,7 +299,8 @@ namespace SemiJM1Vision
                 using (StreamWriter sw = new StreamWriter(filePath1, false))
                 {
                     // Each row is written on one line, with cells separated by spaces and X,Y
-                    // pairs joined by a comma; Load splits on exactly these separators.
+                    // pairs joined by a comma, in the invariant culture; Load splits on exactly
+                    // these separators.
                     int rows = initialwsPos.GetLength(0);
                     int cols = initialwsPos.GetLength(1);
 
@@ -312,7 +310,7 @@ namespace SemiJM1Vision
                         for (int j = 0; j < cols; j++)
                         {
                             //写入每个点的x和y坐标
-                            sw.Write($"{initialwsPos[i, j].X},{initialwsPos[i, j].Y}");
+                            sw.Write(FormattableString.Invariant($"{initialwsPos[i, j].X},{initialwsPos[i, j].Y}"));
 
                             //同一行的数据之间空格隔开
                             if (j < cols - 1)
@@ -363,7 +361,7 @@ namespace SemiJM1Vision
                             for (int j = 0; j < cols; j++)
                             {
                                 //写入x,y                        
-                                sw.Write($"{_table[i, j].X},{_table[i, j].Y}");
+                                sw.Write(FormattableString.Invariant($"{_table[i, j].X},{_table[i, j].Y}"));
 
                                 //写入分割符
                                 if (i < rows - 1 || j < cols - 1)
@@ -440,7 +438,7 @@ namespace SemiJM1Vision
                             int rowIndex = i / points.GetLength(1);
                             int colIndex = i % points.GetLength(1);
 
-                            sb.Append($"{points[rowIndex, colIndex].X},{points[rowIndex, colIndex].Y},");
+                            sb.Append(FormattableString.Invariant($"{points[rowIndex, colIndex].X},{points[rowIndex, colIndex].Y},"));
                         }
                         else
                         {
@@ -461,8 +459,8 @@ namespace SemiJM1Vision
         }
 
         /// <summary>
-        /// Any missing file returns false, but fields loaded before it have already been replaced,
-        /// so the object may hold mixed data.
+        /// Any missing file returns false, and the fields are replaced only once every file has
+        /// been read, so the object then keeps its earlier data.
         /// </summary>
         public bool Load(string directory)
         {
@@ -497,13 +495,11 @@ namespace SemiJM1Vision
                         string[] coords = pairs[j].Split(',');
                         points[i, j] = new Point
                         {
-                            X = double.Parse(coords[0]),
-                            Y = double.Parse(coords[1])
+                            X = double.Parse(coords[0], CultureInfo.InvariantCulture),
+                            Y = double.Parse(coords[1], CultureInfo.InvariantCulture)
                         };
                     }
                 }
-
-                initialwsPos = points;
 
                 string x11Path = Path.Combine(directory, "x11Pos.txt");
                 if (File.Exists(x11Path) == false)
@@ -514,11 +510,11 @@ namespace SemiJM1Vision
 
                 //加载x11Pos
                 string[] lines2 = File.ReadAllLines(x11Path);
+                // A new list, so the breakpoints of an earlier Load or calibration are not kept.
+                List<double> newX11Pos = new List<double>();
                 foreach (var line in lines2)
                 {
-                    // The list is appended to, not replaced; a second Load on the same object
-                    // duplicates the breakpoints.
-                    x11Pos.Add(double.Parse(line, CultureInfo.InvariantCulture));
+                    newX11Pos.Add(double.Parse(line, CultureInfo.InvariantCulture));
                 }
 
 
@@ -554,15 +550,13 @@ namespace SemiJM1Vision
                         var coords = pointStrings[i].Split(',');
                         pointTable[i / pointArraySize, i % pointArraySize] = new Point
                         {
-                            X = double.Parse(coords[0]), // 第一个元素是X
-                            Y = double.Parse(coords[1]) // 第二个元素是Y
+                            X = double.Parse(coords[0], CultureInfo.InvariantCulture), // 第一个元素是X
+                            Y = double.Parse(coords[1], CultureInfo.InvariantCulture) // 第二个元素是Y
                         };
                     }
 
                     newDict[key] = pointTable;
                 }
-
-                waferOffsetTable = newDict;
 
 
                 //加载融合表参数
@@ -577,9 +571,15 @@ namespace SemiJM1Vision
                 {
                     // These three lines are parsed in the current culture and must be in the order
                     // Save writes them.
-                    x11CalibDis = System.Convert.ToDouble(sReader3.ReadLine());
-                    wsCalibDis = System.Convert.ToDouble(sReader3.ReadLine());
-                    Nums = System.Convert.ToInt32(sReader3.ReadLine());
+                    double newX11CalibDis = System.Convert.ToDouble(sReader3.ReadLine());
+                    double newWsCalibDis = System.Convert.ToDouble(sReader3.ReadLine());
+                    int newNums = System.Convert.ToInt32(sReader3.ReadLine());
+                    initialwsPos = points;
+                    x11Pos = newX11Pos;
+                    waferOffsetTable = newDict;
+                    x11CalibDis = newX11CalibDis;
+                    wsCalibDis = newWsCalibDis;
+                    Nums = newNums;
                 }
                 return true;
             }

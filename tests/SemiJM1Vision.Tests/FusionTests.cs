@@ -10,15 +10,15 @@ namespace SemiJM1Vision.Tests
     {
         internal static readonly List<double> X11Pos = new List<double> { 0, 5, 10 };
 
-        // 3x3 initial grid, initialwsPos[i, j] = (10i, 10j).
-        internal static Point[,] Initial()
+        // 3x3 initial grid, initialwsPos[i, j] = (origin + 10i, origin + 10j).
+        internal static Point[,] Initial(double origin = 0)
         {
             var grid = new Point[3, 3];
             for (int i = 0; i < 3; i++)
             {
                 for (int j = 0; j < 3; j++)
                 {
-                    grid[i, j] = new Point(10 * i, 10 * j);
+                    grid[i, j] = new Point(origin + 10 * i, origin + 10 * j);
                 }
             }
             return grid;
@@ -44,10 +44,10 @@ namespace SemiJM1Vision.Tests
             return tables;
         }
 
-        internal static void CalibrateDie(double scale)
+        internal static void CalibrateDie(double scale, double origin = 0)
         {
             var tables = Tables((k, i, j) => new Point(scale * (10 * k + i * j), scale * (k + j * j)));
-            Assert.True(SemiJM1Manager.Instance.cal_wafer_fusion_die(tables, X11Pos, Initial(), 5, 10, 3));
+            Assert.True(SemiJM1Manager.Instance.cal_wafer_fusion_die(tables, X11Pos, Initial(origin), 5, 10, 3));
         }
 
         // Pad table q is moved by (100q + k, q) at X11 position k.

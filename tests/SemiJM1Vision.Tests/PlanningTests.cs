@@ -67,6 +67,13 @@ namespace SemiJM1Vision.Tests
             {
                 Assert.False(p.State);
             }
+
+            // A missing corner whose row has no true point stays at (0,0).
+            pos[0, 1].State = false;
+            pos[0, 2].State = false;
+            Assert.True(SemiJM1Manager.Instance.FillCalibData(pos, 10, 3, out filled));
+            Assert.Equal(0, filled[0, 0].X);
+            Assert.Equal(0, filled[0, 0].Y);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace SemiJM1Vision.Tests
             return new Point(p.X * Math.Cos(rad) - p.Y * Math.Sin(rad), p.X * Math.Sin(rad) + p.Y * Math.Cos(rad));
         }
 
-        // Three 2x2 grids for angles 0, 0.5 and 1.0, each the first one rotated about the origin
+        // Three 2x3 grids for angles 0, 0.5 and 1.0, each the first one rotated about the origin
         // by its angle times turn.
         internal static void MakeTable(double turn)
         {
@@ -23,10 +23,10 @@ namespace SemiJM1Vision.Tests
             var angles = new List<double> { 0, 0.5, 1.0 };
             foreach (var angle in angles)
             {
-                var grid = new Point[2, 2];
+                var grid = new Point[2, 3];
                 for (int i = 0; i < 2; i++)
                 {
-                    for (int j = 0; j < 2; j++)
+                    for (int j = 0; j < 3; j++)
                     {
                         grid[i, j] = Rotate(new Point(10 * i, 10 * j), angle * turn);
                     }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using SemiconductorVisionAlgorithm.SemiParams;
 using SemiJM1Vision;
@@ -13,9 +15,15 @@ namespace SemiJM1Vision.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             var manager = SemiJM1Manager.Instance;
+            // Saved and loaded on a machine whose decimal separator is a comma.
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
             try
             {
-                FusionTests.CalibrateDie(1);
+                FusionTests.CalibrateDie(1, 0.5);
                 FusionTests.CalibratePads(1, new Point(5, 5));
                 RotateTests.MakeTable(1);
                 CameraTests.Calibrate(CameraTests.Affine(2, 5));
@@ -40,8 +48,26 @@ namespace SemiJM1Vision.Tests
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 Directory.Delete(path, true);
             }
+        }
+
+        [Fact]
+        public void Load_OnTheTableThatWasJustCalibrated_KeepsItsBreakpoints()
+        {
+            var fusion = new WaferStageFusion();
+            var x11Pos = new List<double>(FusionTests.X11Pos);
+            var tables = FusionTests.Tables((k, i, j) => new Point(10 * k + i * j, k + j * j));
+            Assert.True(fusion.CalWaferStageFusionTable(tables, x11Pos, FusionTests.Initial(), 5, 10, 3));
+            Assert.True(fusion.GetWsPos("1", "3", new Point(6, 0), new Point(5, 15), out Point ws));
+
+            // CalWaferStageFusionTable keeps a copy of the table in D:/algorithm/.
+            Assert.True(fusion.Load("D:/algorithm/"));
+
+            Assert.Equal(3, x11Pos.Count);
+            Assert.True(fusion.GetWsPos("1", "3", new Point(6, 0), new Point(5, 15), out Point wsAgain));
+            FusionTests.AssertPoint(ws.X, ws.Y, wsAgain);
         }
     }
 }
