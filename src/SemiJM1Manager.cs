@@ -29,7 +29,7 @@ namespace SemiJM1Vision
         // 双重检查锁定实现线程安全+懒加载
         private static volatile SemiJM1Manager _Jm1Manager;
         // 静态锁对象（用于线程安全）
-        private static readonly object obj = new object();
+        private static readonly object instanceLock = new object();
         // 公共访问入口（核心逻辑）
         public static SemiJM1Manager Instance
         {
@@ -38,7 +38,7 @@ namespace SemiJM1Vision
                 // get也加锁（99%场景下双重检查会直接返回，无需进入锁，性能影响可忽略）
                 if (_Jm1Manager == null)
                 {
-                    lock (obj)
+                    lock (instanceLock)
                     {
                         // 首次访问时初始化唯一实例
                         if (_Jm1Manager == null)
@@ -199,7 +199,7 @@ namespace SemiJM1Vision
         {
             try
             {
-                waferStageFusion1.CalWaferStageFusionTable(_waferTable, _x11Pos, _initialwsPos, _x11CalibDis, _wsCalibDis, _wsCalbNums);
+                waferStageFusion.CalWaferStageFusionTable(_waferTable, _x11Pos, _initialwsPos, _x11CalibDis, _wsCalibDis, _wsCalbNums);
                 return true;
             }
             catch (Exception ex)
@@ -213,7 +213,7 @@ namespace SemiJM1Vision
         {
             try
             {
-                waferStageFusion1.GetWsPos(ccd_id, ccd_ws, pad_real, wafer_real, out ws_ruler_pos);
+                waferStageFusion.GetWsPos(ccd_id, ccd_ws, pad_real, wafer_real, out ws_ruler_pos);
                 return true;
             }
             catch (Exception ex)
@@ -469,21 +469,21 @@ namespace SemiJM1Vision
             {
                 // Both folders are created before saving so each Save call below gets an existing
                 // directory.
-                var calibPath = Path.Combine(path, "DieFusion");
-                if (!Directory.Exists(calibPath))
+                var dieFusionPath = Path.Combine(path, "DieFusion");
+                if (!Directory.Exists(dieFusionPath))
                 {
-                    Directory.CreateDirectory(calibPath);
+                    Directory.CreateDirectory(dieFusionPath);
                 }
 
-                var calib_Path = Path.Combine(path, "PadFusion");
-                if (!Directory.Exists(calib_Path))
+                var padFusionPath = Path.Combine(path, "PadFusion");
+                if (!Directory.Exists(padFusionPath))
                 {
-                    Directory.CreateDirectory(calib_Path);
+                    Directory.CreateDirectory(padFusionPath);
                 }
                 // 保存pad融合参数
-                _Jm1Manager.padStageFusion.Save(calib_Path);
+                _Jm1Manager.padStageFusion.Save(padFusionPath);
                 // 保存wafer融合参数
-                _Jm1Manager.waferStageFusion1.Save(calibPath);
+                _Jm1Manager.waferStageFusion.Save(dieFusionPath);
                 // 保存旋转矩阵参数文件夹
                 _Jm1Manager.rotateMatCalib.Save(path);
                 // 保存相机融合矩阵参数文件夹
@@ -504,20 +504,20 @@ namespace SemiJM1Vision
                 // Folders are created even when loading, so a missing folder yields empty
                 // subfolders instead of a directory error; what Load then does with no files is up
                 // to each class.
-                var calibPath = Path.Combine(path, "DieFusion");
-                if (!Directory.Exists(calibPath))
+                var dieFusionPath = Path.Combine(path, "DieFusion");
+                if (!Directory.Exists(dieFusionPath))
                 {
-                    Directory.CreateDirectory(calibPath);
+                    Directory.CreateDirectory(dieFusionPath);
                 }
-                var calib_Path = Path.Combine(path, "PadFusion");
-                if (!Directory.Exists(calib_Path))
+                var padFusionPath = Path.Combine(path, "PadFusion");
+                if (!Directory.Exists(padFusionPath))
                 {
-                    Directory.CreateDirectory(calib_Path);
+                    Directory.CreateDirectory(padFusionPath);
                 }
                 //加载wafer融合参数
-                waferStageFusion1 = new WaferStageFusion();
-                waferStageFusion1.Load(calibPath);
-                _Jm1Manager.waferStageFusion1= waferStageFusion1;
+                waferStageFusion = new WaferStageFusion();
+                waferStageFusion.Load(dieFusionPath);
+                _Jm1Manager.waferStageFusion = waferStageFusion;
                 //加载旋转矩阵参数
                 rotateMatCalib = new RotateMatCalib();
                 rotateMatCalib.Load(path);
@@ -528,7 +528,7 @@ namespace SemiJM1Vision
                 _Jm1Manager.cameraFusionCalib = cameraFusionCalib;
                 //加载pad融合参数
                 padStageFusion = new PadStageFusion();
-                padStageFusion.Load(calib_Path);
+                padStageFusion.Load(padFusionPath);
                 _Jm1Manager.padStageFusion = padStageFusion;
 
                 return true;
@@ -542,7 +542,7 @@ namespace SemiJM1Vision
 
 
 
-        private WaferStageFusion waferStageFusion1 = new WaferStageFusion(); //wafer 二维表
+        private WaferStageFusion waferStageFusion = new WaferStageFusion(); //wafer 二维表
 
         private PadStageFusion padStageFusion = new PadStageFusion(); //pad 二维表
 
