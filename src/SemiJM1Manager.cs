@@ -130,19 +130,19 @@ namespace SemiJM1Vision
 
             try
             {
-                for (int c = 0; c < _wsCalbNums; c++)
+                for (int row = 0; row < _wsCalbNums; row++)
                 {
-                    for (int d = 0; d < _wsCalbNums; d++)
+                    for (int col = 0; col < _wsCalbNums; col++)
                     {
                         // Neighbours are always looked up in the original Pos, so filled cells
                         // never feed later fills.
-                        if (Pos[c, d].State)
+                        if (Pos[row, col].State)
                         {
-                            _fillPos[c, d] = new RecheckDiePoint(Pos[c, d].X, Pos[c, d].Y, false, 0);
+                            _fillPos[row, col] = new RecheckDiePoint(Pos[row, col].X, Pos[row, col].Y, false, 0);
                         }
                         else
                         {
-                            NeighborResult neighborResult = FindNearestTruePoints(Pos, c, d);
+                            NeighborResult neighborResult = FindNearestTruePoints(Pos, row, col);
 
                             double X = 0;
                             double Y = 0;
@@ -170,13 +170,13 @@ namespace SemiJM1Vision
 
                             // 矩形区域的左下角点
                             // Like any filled point, it stays at (0,0) when either neighbour is missing.
-                            if (c == 0 && d == 0 && neighborResult.RowNeighbor != null && neighborResult.ColNeighbor != null)
+                            if (row == 0 && col == 0 && neighborResult.RowNeighbor != null && neighborResult.ColNeighbor != null)
                             {
                                 X = neighborResult.ColNeighbor.X;
                                 Y = neighborResult.RowNeighbor.Y;
                             }
 
-                            _fillPos[c, d] = new RecheckDiePoint(
+                            _fillPos[row, col] = new RecheckDiePoint(
                                 X,
                                 Y,
                                 false,
@@ -407,15 +407,12 @@ namespace SemiJM1Vision
             resPos = null;
             try
             {
-                Point centre = new Point();
-
-                // 1. 使用原生路径拼接
                 List<string> sectionNames = IniHelper.GetAllSectionNames(Path.Combine(calibpath, "RotateCentre.ini"));
                 // Only the first section of RotateCentre.ini is used, and the centre is its third
                 // and fourth values in file order; fewer than four values throws.
                 IniHelper.GetAllKeyValues(sectionNames[0], out _, out string[] resultValues, Path.Combine(calibpath, "RotateCentre.ini"));
 
-                centre = new Point(Convert.ToDouble(resultValues[2]), Convert.ToDouble(resultValues[3]));
+                Point centre = new Point(Convert.ToDouble(resultValues[2]), Convert.ToDouble(resultValues[3]));
 
                 int rows = curPos.GetLength(0);
                 int cols = curPos.GetLength(1);
@@ -426,9 +423,8 @@ namespace SemiJM1Vision
                 {
                     for (int j = 0; j < cols; j++)
                     {
-                        Point inPos = curPos[i, j];
                         Point result = new Point();
-                        ComAlgorithm.Instance.CalculateCentreRotation(inPos, centre, deg, ref result);
+                        ComAlgorithm.Instance.CalculateCentreRotation(curPos[i, j], centre, deg, ref result);
                         resultPos[i, j] = new Point(result.X, result.Y);
                     }
                 }
@@ -450,10 +446,10 @@ namespace SemiJM1Vision
 
                 IReadOnlyList<Die> dies = FovPlanner.ConvertToDies(diePoints);
 
-                // 2. 执行规划
+                // 执行规划
                 PlanResult result = FovPlanner.Plan(dies, dieW, dieH, fovW, fovH, 0.15);
 
-                // 3. 输出结果
+                // 输出结果
                 res = FovPlanner.GetFovCenters(result.Fovs);
                 return true;
             }
