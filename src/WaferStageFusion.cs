@@ -33,7 +33,7 @@ namespace SemiJM1Vision
         private double wsCalibDis = 0;
 
         // 标定规格
-        private int Nums = 0;
+        private int wsCalibNums = 0;
 
         /// <summary>
         /// 计算融合表
@@ -79,7 +79,7 @@ namespace SemiJM1Vision
                 x11Pos = _x11Pos;
                 x11CalibDis = _x11CalibDis;
                 wsCalibDis = _wsCalibDis;
-                Nums = _wsCalbNums;
+                wsCalibNums = _wsCalbNums;
                 waferOffsetTable = tempPoints;
                 // A copy is saved to a fixed folder, created first when it is missing; if the save
                 // fails, the exception reaches the catch below.
@@ -121,7 +121,7 @@ namespace SemiJM1Vision
                 double min_x11 = x11Pos[0];
                 // This assumes x11Pos is in ascending order; the range test and the floor index
                 // below are only valid in that case.
-                double max_x11 = x11Pos[x11Pos.Count() - 1];
+                double max_x11 = x11Pos[x11Pos.Count - 1];
                 if (new_pad_pos.X < min_x11 || new_pad_pos.X > max_x11)
                 {
                     if (new_pad_pos.X < min_x11)
@@ -131,15 +131,15 @@ namespace SemiJM1Vision
                         // straight to X. For example, with pad 2 mm beyond max, X gets an extra 2
                         // mm.
                         var deltaP = new_pad_pos.X - min_x11;
-                        ws_ruler_pos = new Point(new_wafer_pos.X + waferOffsetTable[0][Nums / 2, Nums / 2].X + deltaP,
-                            new_wafer_pos.Y + waferOffsetTable[0][Nums / 2, Nums / 2].Y);
+                        ws_ruler_pos = new Point(new_wafer_pos.X + waferOffsetTable[0][wsCalibNums / 2, wsCalibNums / 2].X + deltaP,
+                            new_wafer_pos.Y + waferOffsetTable[0][wsCalibNums / 2, wsCalibNums / 2].Y);
                     }
                     else
                     {
                         var deltaP = new_pad_pos.X - max_x11;
                         ws_ruler_pos = new Point(
-                            new_wafer_pos.X + waferOffsetTable[x11Pos.Count - 1][Nums / 2, Nums / 2].X + deltaP,
-                            new_wafer_pos.Y + waferOffsetTable[x11Pos.Count - 1][Nums / 2, Nums / 2].Y);
+                            new_wafer_pos.X + waferOffsetTable[x11Pos.Count - 1][wsCalibNums / 2, wsCalibNums / 2].X + deltaP,
+                            new_wafer_pos.Y + waferOffsetTable[x11Pos.Count - 1][wsCalibNums / 2, wsCalibNums / 2].Y);
                     }
                     return true;
                 }
@@ -159,15 +159,15 @@ namespace SemiJM1Vision
                 // The range test uses the first and last corners only, so it assumes the grid
                 // increases in both X and Y.
                 if ((new_wafer_pos.X >= initialwsPos[0, 0].X && new_wafer_pos.Y >= initialwsPos[0, 0].Y &&
-                     new_wafer_pos.X <= initialwsPos[Nums - 1, Nums - 1].X &&
-                     new_wafer_pos.Y <= initialwsPos[Nums - 1, Nums - 1].Y))
+                     new_wafer_pos.X <= initialwsPos[wsCalibNums - 1, wsCalibNums - 1].X &&
+                     new_wafer_pos.Y <= initialwsPos[wsCalibNums - 1, wsCalibNums - 1].Y))
                 {
                     //根据wafer的绝对位置，在10x10的数组里面查找离wafer位置最近的点作为融合表的坐标
                     int indexX = (int)Math.Floor(Math.Abs((new_wafer_pos.X - initialwsPos[0, 0].X) / wsCalibDis));
                     int indexY = (int)Math.Floor(Math.Abs((new_wafer_pos.Y - initialwsPos[0, 0].Y) / wsCalibDis));
 
-                    // A point on the far edge would give an index of Nums-1; stepping back by one
-                    // keeps index+1 inside the array.
+                    // A point on the far edge would give an index of wsCalibNums-1; stepping back by
+                    // one keeps index+1 inside the array.
                     if (!(indexX < initialwsPos.GetLength(0) - 1))
                     {
                         indexX = initialwsPos.GetLength(0) - 2;
@@ -216,8 +216,8 @@ namespace SemiJM1Vision
                 {
                     // Outside the wafer grid, the centre offset of each table is used without
                     // spatial interpolation.
-                    lowP = new Point(lowFusion[Nums / 2, Nums / 2].X, lowFusion[Nums / 2, Nums / 2].Y);
-                    highP = new Point(highFusion[Nums / 2, Nums / 2].X, highFusion[Nums / 2, Nums / 2].Y);
+                    lowP = new Point(lowFusion[wsCalibNums / 2, wsCalibNums / 2].X, lowFusion[wsCalibNums / 2, wsCalibNums / 2].Y);
+                    highP = new Point(highFusion[wsCalibNums / 2, wsCalibNums / 2].X, highFusion[wsCalibNums / 2, wsCalibNums / 2].Y);
                 }
 
                 // The two X11 tables are blended linearly by the pad X position, which uses the
@@ -294,9 +294,9 @@ namespace SemiJM1Vision
         {
             try
             {
-                string filePath1 = Path.Combine(directory, "initialwsPos.txt");
+                string initialwsPosPath = Path.Combine(directory, "initialwsPos.txt");
                 //保存initialwsPos
-                using (StreamWriter sw = new StreamWriter(filePath1, false))
+                using (StreamWriter sw = new StreamWriter(initialwsPosPath, false))
                 {
                     // Each row is written on one line, with cells separated by spaces and X,Y
                     // pairs joined by a comma, in the invariant culture; Load splits on exactly
@@ -328,9 +328,9 @@ namespace SemiJM1Vision
                 }
 
 
-                string filePath3 = Path.Combine(directory, "x11Pos.txt");
+                string x11PosPath = Path.Combine(directory, "x11Pos.txt");
                 //保存x11Pos
-                using (StreamWriter sw = new StreamWriter(filePath3, false))
+                using (StreamWriter sw = new StreamWriter(x11PosPath, false))
                 {
                     foreach (var pos in x11Pos)
                     {
@@ -339,8 +339,8 @@ namespace SemiJM1Vision
                     }
                 }
 
-                string filePath2 = Path.Combine(directory, "waferOffsetTable.txt");
-                using (StreamWriter sw = new StreamWriter(filePath2, false))
+                string waferOffsetTablePath = Path.Combine(directory, "waferOffsetTable.txt");
+                using (StreamWriter sw = new StreamWriter(waferOffsetTablePath, false))
                 {
                     //waferOffsetTable: 键 → Point[,](10*10的数组) → Point
                     //读取waferOffsetTable字典
@@ -373,20 +373,20 @@ namespace SemiJM1Vision
                     }
                 }
 
-                string filePath4 = Path.Combine(directory, "waferFusionParams.txt");
+                string waferFusionParamsPath = Path.Combine(directory, "waferFusionParams.txt");
                 //保存融合表参数
-                using (StreamWriter sw = new StreamWriter(filePath4, false))
+                using (StreamWriter sw = new StreamWriter(waferFusionParamsPath, false))
                 {
                     // One value per line, in the order Load reads them: X11 spacing, wafer
                     // spacing, then grid size.
                     sw.WriteLine(x11CalibDis);
                     sw.WriteLine(wsCalibDis);
-                    sw.WriteLine(Nums);
+                    sw.WriteLine(wsCalibNums);
                 }
 
-                string filePath5 = Path.Combine(directory, "waferOffsetTableShow.txt");
+                string waferOffsetTableShowPath = Path.Combine(directory, "waferOffsetTableShow.txt");
                 // Display-only file that Load never reads.
-                SaveDictionaryToCSV(filePath5);
+                SaveDictionaryToCSV(waferOffsetTableShowPath);
                 return true;
             }
             catch (Exception ex)
@@ -408,9 +408,9 @@ namespace SemiJM1Vision
                 int maxCount = 0;
 
                 // 找到最大的Point数组的长度
-                foreach (var key in waferOffsetTable.Values)
+                foreach (var table in waferOffsetTable.Values)
                 {
-                    maxCount = Math.Max(maxCount, key.GetLength(0) * key.GetLength(1));
+                    maxCount = Math.Max(maxCount, table.GetLength(0) * table.GetLength(1));
                 }
 
                 // 添加标题行
@@ -509,16 +509,16 @@ namespace SemiJM1Vision
                 }
 
                 //加载x11Pos
-                string[] lines2 = File.ReadAllLines(x11Path);
+                string[] x11Lines = File.ReadAllLines(x11Path);
                 // A new list, so the breakpoints of an earlier Load or calibration are not kept.
                 List<double> newX11Pos = new List<double>();
-                foreach (var line in lines2)
+                foreach (var line in x11Lines)
                 {
                     newX11Pos.Add(double.Parse(line, CultureInfo.InvariantCulture));
                 }
 
 
-                //加载waferOffsetTabl
+                //加载waferOffsetTable
                 string waferOffsetTablePath = Path.Combine(directory, "waferOffsetTable.txt");
                 if (File.Exists(waferOffsetTablePath) == false)
                 {
@@ -529,8 +529,8 @@ namespace SemiJM1Vision
                 Dictionary<int, Point[,]> newDict = new Dictionary<int, Point[,]>();
 
                 // 解析每一行
-                var lines3 = File.ReadAllLines(waferOffsetTablePath);
-                foreach (var line in lines3)
+                var waferOffsetTableLines = File.ReadAllLines(waferOffsetTablePath);
+                foreach (var line in waferOffsetTableLines)
                 {
                     // 分离Key和Point部分
                     var parts = line.Split(new[] { ':', '[', ']', ';' }, StringSplitOptions.RemoveEmptyEntries);
@@ -567,19 +567,19 @@ namespace SemiJM1Vision
                     return false;
                 }
 
-                using (StreamReader sReader3 = new StreamReader(waferFusionParamsPath, false))
+                using (StreamReader reader = new StreamReader(waferFusionParamsPath, false))
                 {
                     // These three lines are parsed in the current culture and must be in the order
                     // Save writes them.
-                    double newX11CalibDis = System.Convert.ToDouble(sReader3.ReadLine());
-                    double newWsCalibDis = System.Convert.ToDouble(sReader3.ReadLine());
-                    int newNums = System.Convert.ToInt32(sReader3.ReadLine());
+                    double newX11CalibDis = Convert.ToDouble(reader.ReadLine());
+                    double newWsCalibDis = Convert.ToDouble(reader.ReadLine());
+                    int newWsCalibNums = Convert.ToInt32(reader.ReadLine());
                     initialwsPos = points;
                     x11Pos = newX11Pos;
                     waferOffsetTable = newDict;
                     x11CalibDis = newX11CalibDis;
                     wsCalibDis = newWsCalibDis;
-                    Nums = newNums;
+                    wsCalibNums = newWsCalibNums;
                 }
                 return true;
             }
