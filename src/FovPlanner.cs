@@ -88,8 +88,8 @@ namespace SemiJM1Vision
 
             // —— 2) 为覆盖性选择“不会漏拍”的初始候选中心（沿 X/Y 分别按步长取唯一坐标）
             //   这保证每颗 Die 的中心点都有至少一个候选 Fov 能使其“外矩形内嵌于 Fov 内矩形”。
-            var uniqX = dies.Select(d => d.Center.X).OrderBy(v => v).ToList();
-            var uniqY = dies.Select(d => d.Center.Y).OrderBy(v => v).ToList();
+            var sortedX = dies.Select(d => d.Center.X).OrderBy(v => v).ToList();
+            var sortedY = dies.Select(d => d.Center.Y).OrderBy(v => v).ToList();
 
             // 按有效步长前进：每个窗口以首个坐标 + halfEff 作为 Fov 中心，并跳过落在同一窗口内的其余坐标
             static List<double> Pick(IList<double> coords, double step, double halfEff)
@@ -113,8 +113,8 @@ namespace SemiJM1Vision
                 return picked;
             }
 
-            var fovXs = Pick(uniqX, effW, halfEffX);
-            var fovYs = Pick(uniqY, effH, halfEffY);
+            var fovXs = Pick(sortedX, effW, halfEffX);
+            var fovYs = Pick(sortedY, effH, halfEffY);
 
             // —— 3) 初始铺排：外层 Y、内层 X 的网格
             var cells = new List<FovCell>(fovYs.Count * fovXs.Count);
@@ -143,7 +143,7 @@ namespace SemiJM1Vision
             // 丢弃任何空 Fov
             cells = cells.Where(c => c.DieIds.Count > 0).ToList();
 
-            // —— 4) 扫描合并：数学严谨版
+            // —— 4) 扫描合并
             Merge(cells, dies, dieW, dieH, margin, fovW, fovH);
 
             // —— 5) 自检：每颗 Die 至少在某个 Fov 的“内矩形 e_j”中（等价于外矩形内嵌于内矩形）
@@ -217,7 +217,7 @@ namespace SemiJM1Vision
 
             // 工具：将一个 Fov 中心“投影到网格索引”
             //time complexity: O(1)
-            (int, int) Bucketize(SemiconductorVisionAlgorithm.SemiParams.Point c)
+            (int, int) Bucketize(Point c)
             {
                 // 桶化到 (xi, yi)：使用 Fov 尺寸做网格大小，保证同桶或邻桶内的 Fov 才有机会满足并集约束
                 int xi = (int)Math.Floor(c.X / fovW);
@@ -231,7 +231,7 @@ namespace SemiJM1Vision
             //   1) 并集盒尺寸  w <= fovW,  h <= fovH（“能放下”的前提）
             //   2) 每颗 Die 的中心点都满足  |x - cX| <= halfEffX,  |y - cY| <= halfEffY（被 Fov 内矩形蕴含）
             // merge 判据 #1：并集包围盒尺寸 <= FOV 内矩形尺寸。
-            bool UnionFitsFov(SemiconductorVisionAlgorithm.SemiParams.Point mnC, SemiconductorVisionAlgorithm.SemiParams.Point mxC)
+            bool UnionFitsFov(Point mnC, Point mxC)
             {
                 // Span of die centres plus one expanded die. Example: centres 0 to 7, dieW 2,
                 // margin 0.15 gives w = 7 + 2 + 0.3 = 9.3, which fits fovW 10.
@@ -243,7 +243,7 @@ namespace SemiJM1Vision
             }
 
             // merge 判据 #2：Die 覆盖判定（标量版）
-            bool CoversAllDies(IEnumerable<int> ids, SemiconductorVisionAlgorithm.SemiParams.Point fovCenter)
+            bool CoversAllDies(IEnumerable<int> ids, Point fovCenter)
             {
                 // 用“标量覆盖判据”：所有 Die 的中心点必须落在该 Fov 中心的“内矩形半宽/半高”范围之内
                 // 不依赖 Rect 构造，便于极大折半扫描与候选点计算
@@ -259,17 +259,17 @@ namespace SemiJM1Vision
             }
 
             // 工具：按当前存活标记重建桶表
-            void BuildBuckets(Dictionary<(int, int), List<int>> buckets1, bool[] aliveFlags)
+            void BuildBuckets(Dictionary<(int, int), List<int>> bucketTable, bool[] aliveFlags)
             {
-                buckets1.Clear();
+                bucketTable.Clear();
                 for (int i = 0; i < cells.Count; i++)
                 {
                     if (!aliveFlags[i]) continue;
                     // A cell is filed under its bucket from when the buckets were built. Centres
                     // moved by a merge are not re-filed until the next pass.
                     var bucketKey = Bucketize(cells[i].Fov.Center);
-                    if (!buckets1.TryGetValue(bucketKey, out var list))
-                        buckets1[bucketKey] = list = new List<int>();
+                    if (!bucketTable.TryGetValue(bucketKey, out var list))
+                        bucketTable[bucketKey] = list = new List<int>();
                     list.Add(i);
                 }
             }
@@ -339,14 +339,14 @@ namespace SemiJM1Vision
                                         if (p.X > maxX) maxX = p.X;
                                         if (p.Y > maxY) maxY = p.Y;
                                     }
-                                    var bboxMin = new SemiconductorVisionAlgorithm.SemiParams.Point(minX, minY);
-                                    var bboxMax = new SemiconductorVisionAlgorithm.SemiParams.Point(maxX, maxY);
+                                    var bboxMin = new Point(minX, minY);
+                                    var bboxMax = new Point(maxX, maxY);
 
                                     // merge 判据 #1：并集包围盒尺寸 <= FOV 内矩形尺寸。
                                     if (!UnionFitsFov(bboxMin, bboxMax)) continue;
 
                                     // 由并集包围盒给出的候选 FOV 中心（即包围盒中点）
-                                    var C = new SemiconductorVisionAlgorithm.SemiParams.Point((bboxMin.X + bboxMax.X) * 0.5, (bboxMin.Y + bboxMax.Y) * 0.5);
+                                    var C = new Point((bboxMin.X + bboxMax.X) * 0.5, (bboxMin.Y + bboxMax.Y) * 0.5);
 
                                     // 覆盖性检查：所有 Die（A∪B）是否落在 C 的“内矩形半宽/半高”之内
                                     var idsUnion = new HashSet<int>(A.DieIds);
@@ -395,7 +395,7 @@ namespace SemiJM1Vision
         // 计算给定晶粒 ID 集合的“并”轴对齐包围盒（bbox），让 C 落在所有参与晶粒的几何范围“正中心”
         // 从“本 FOV 所含晶粒集合”的 bbox 中点生成 C（并集包围盒的中点）
         static bool TryBoundingBox(List<int> ids, IReadOnlyList<Die> dies,
-                                   out SemiconductorVisionAlgorithm.SemiParams.Point min, out SemiconductorVisionAlgorithm.SemiParams.Point max)
+                                   out Point min, out Point max)
         {
             // For null or empty ids, both out points are null and the method returns false.
             if (ids == null || ids.Count == 0)
@@ -415,8 +415,8 @@ namespace SemiJM1Vision
                 if (d.X > maxX) maxX = d.X;
                 if (d.Y > maxY) maxY = d.Y;
             }
-            min = new SemiconductorVisionAlgorithm.SemiParams.Point(minX, minY);
-            max = new SemiconductorVisionAlgorithm.SemiParams.Point(maxX, maxY);
+            min = new Point(minX, minY);
+            max = new Point(maxX, maxY);
             return true;
         }
     }
