@@ -62,10 +62,9 @@ namespace SemiJM1Vision
                 _map_ccd_affine = mvpHomMat.mat.Take(9).ToArray();
                 affine = mvpHomMat.mat.Take(9).ToArray();
 
-                MvpHomMat invertAffine = new MvpHomMat();
                 // The inverse comes from the fitted matrix, so the two directions stay consistent
                 // with each other.
-                invertAffine = mvpHomMat.MvpHomMat2dInvert();
+                MvpHomMat invertAffine = mvpHomMat.MvpHomMat2dInvert();
                 _ccd_map_affine = invertAffine.mat.Take(9).ToArray();
 
                 map_ccd_affine.mat = _map_ccd_affine;
@@ -74,11 +73,11 @@ namespace SemiJM1Vision
 
                 return true;
             }
-            catch (Exception EX)
+            catch (Exception ex)
             {
                 // Any failure, including a count mismatch, is rethrown as ApplicationException, so
                 // the method never returns false.
-                throw new ApplicationException("计算仿射关系失败" + EX.ToString());
+                throw new ApplicationException("计算仿射关系失败" + ex.ToString());
             }
         }
 

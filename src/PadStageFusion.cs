@@ -114,10 +114,10 @@ namespace SemiJM1Vision
                 }
 
                 Point pts = new Point(0, 0);
-                using (StreamReader sReader3 = new StreamReader(centerfilePath, false))
+                using (StreamReader reader = new StreamReader(centerfilePath, false))
                 {
-                    pts.X = System.Convert.ToDouble(sReader3.ReadLine());
-                    pts.Y = System.Convert.ToDouble(sReader3.ReadLine());
+                    pts.X = Convert.ToDouble(reader.ReadLine());
+                    pts.Y = Convert.ToDouble(reader.ReadLine());
                 }
 
                 padCenter = pts;

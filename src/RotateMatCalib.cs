@@ -164,7 +164,7 @@ namespace SemiJM1Vision
                 MvpHomMat mvpHomMat = new MvpHomMat();
                 mvpHomMat = mvpHomMat.MvpVectorToHomMat2d(cur_row.ToArray(), cur_column.ToArray(), dst_row.ToArray(), dst_column.ToArray());
                 // One transform is fitted, then applied to every point in the list.
-                for (int i = 0; i < curPos.Count(); i++)
+                for (int i = 0; i < curPos.Count; i++)
                 {
                     double row = mvpHomMat.MvpAffineTransPoint2d(curPos[i].X, curPos[i].Y, out double column);
                     dstPos.Add(new Point(row, column));
@@ -255,10 +255,10 @@ namespace SemiJM1Vision
                     return false;
                 }
 
-                string[] alllines = File.ReadAllLines(anglePosPath);
+                string[] angleLines = File.ReadAllLines(anglePosPath);
                 // Read into a new list that replaces the angles in memory once the grids load too.
                 List<double> angleList = new List<double>();
-                foreach (string line in alllines)
+                foreach (string line in angleLines)
                 {
                     angleList.Add(double.Parse(line, CultureInfo.InvariantCulture));
                 }
