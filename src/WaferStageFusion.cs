@@ -153,9 +153,8 @@ namespace SemiJM1Vision
                 Point[,] lowFusion = waferOffsetTable[floorIndex];
                 Point[,] highFusion = waferOffsetTable[floorIndex + 1];
 
-                Point offsetPoint = new Point();
-                Point lowP = new Point();
-                Point highP = new Point();
+                Point lowP;
+                Point highP;
                 // The range test uses the first and last corners only, so it assumes the grid
                 // increases in both X and Y.
                 if ((new_wafer_pos.X >= initialwsPos[0, 0].X && new_wafer_pos.Y >= initialwsPos[0, 0].Y &&
@@ -222,7 +221,7 @@ namespace SemiJM1Vision
 
                 // The two X11 tables are blended linearly by the pad X position, which uses the
                 // spatial interpolation of each table.
-                offsetPoint = new Point(LinearInterpolation(new_pad_pos.X, x11Pos[floorIndex], lowP.X,
+                Point offsetPoint = new Point(LinearInterpolation(new_pad_pos.X, x11Pos[floorIndex], lowP.X,
                         x11Pos[floorIndex + 1], highP.X),
                     LinearInterpolation(new_pad_pos.X, x11Pos[floorIndex], lowP.Y,
                         x11Pos[floorIndex + 1], highP.Y));
@@ -250,10 +249,10 @@ namespace SemiJM1Vision
         /// </summary>
         /// <param name="x">在x11水平轴上希望移动到的位置(mm)</param>
         /// <param name="y">wafer-table垂直方向的距离(mm)</param>
-        /// <param name="p1">小的x小的y(右上角)</param>
-        /// <param name="p2">大的x小的y(右下角)</param>
-        /// <param name="p3">小的x大的y(右左角)</param>
-        /// <param name="p4">大的x大的y(右右角)</param>
+        /// <param name="p1">小的x小的y</param>
+        /// <param name="p2">大的x小的y</param>
+        /// <param name="p3">小的x大的y</param>
+        /// <param name="p4">大的x大的y</param>
         /// <param name="PQ1">P1点融合的值</param>
         /// <param name="PQ2">P2点融合的值</param>
         /// <param name="PQ3">P3点融合的值</param>
@@ -285,8 +284,7 @@ namespace SemiJM1Vision
         {
             // If x1 equals x0 this divides by zero and gives NaN or Infinity rather than throwing.
             // For example, x=2, (0,10), (4,30) gives 20.
-            double y = y0 + (x - x0) * (y1 - y0) / (x1 - x0);
-            return y;
+            return y0 + (x - x0) * (y1 - y0) / (x1 - x0);
         }
 
 
